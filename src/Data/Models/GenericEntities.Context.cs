@@ -2,10 +2,10 @@ namespace Melreza.Common.Data.Models
 {
     #region Contexts
     
-    using System.Data.EntityClient;
-    using System.Data.Metadata.Edm;
-    using System.Data.Objects;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.EntityClient;
+    using System.Data.Entity.Core.Metadata.Edm;
+    using System.Data.Entity.Core.Objects;
+    using System.Data.Entity.Core.Objects.DataClasses;
     using Melreza.Common.Data.Entities;
     
     #endregion

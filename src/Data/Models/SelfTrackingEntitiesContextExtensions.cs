@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Data.Common;
-using System.Data.Metadata.Edm;
-using System.Data.Objects;
-using System.Data.Objects.DataClasses;
+using System.Data.Entity;
+using System.Data.Entity.Core;
+using System.Data.Entity.Core.Metadata.Edm;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Core.Objects.DataClasses;
 using System.Globalization;
 using System.Linq;
 using Melreza.Common.Data.Entities;
@@ -381,7 +383,7 @@ namespace Melreza.Common.Data.Models
                     entityReference.EntityKey = null;
                     ObjectStateEntry objectStateEntry2;
                     context.ObjectStateManager.TryGetObjectStateEntry(toKey, out objectStateEntry2);
-                    entityReference.Add(objectStateEntry2.Entity);
+                    ((IRelatedEnd)entityReference).Add(objectStateEntry2.Entity);
                 }
                 else
                 {
