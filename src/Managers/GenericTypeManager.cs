@@ -305,10 +305,8 @@ namespace Melreza.Common.Managers
 							{
 								throw new Exception(String.Format("Cannot resolve the {0} AttributeTypeCode.", attributeTypeCode));
 							}
-							// The lookup key is the lowered code, while _GenericTypeCodes stores
-							// codes with their original casing. This works only for codes that are
-							// already lower case.
-							var genericType = _GenericTypeCodes[attributeTypeCode];
+							// _GenericTypeCodes stores codes with their original casing.
+							var genericType = _GenericTypeCodes[attributeDescriptor.AttributeTypeCode];
 							// Enum values are unboxed as int and widened to long to match the
 							// stored GenericEnumValue.Value. An enum whose underlying type is not
 							// int makes this cast throw.
@@ -323,7 +321,7 @@ namespace Melreza.Common.Managers
 						}
 						else
 						{
-							var genericType = _GenericTypeCodes[attributeTypeCode];
+							var genericType = _GenericTypeCodes[attributeDescriptor.AttributeTypeCode];
 							// The referenced object must already have an Id. It is not added here,
 							// only linked by that Id.
 							gav.GenericTypeInstanceIdValue = ((GenericObject)item).Id;

@@ -165,7 +165,7 @@ namespace Melreza.Common.Generic.Runtime
                 // The lambda is only a template for capturing the closed FirstOrDefault(source,
                 // predicate) method; its filter is never run, and each attribute gets its own
                 // predicate below.
-                MethodInfo firstOrDefaultMethod = ((MethodCallExpression)(((LambdaExpression)((Expression<Func<GenericTypeInstance, GenericAttributeValue>>)(gt => gt.AttributeValues.Where(av => av.GenericAttribute.Code == "HQ").FirstOrDefault()))).Body)).Method;
+                MethodInfo firstOrDefaultMethod = ((MethodCallExpression)(((LambdaExpression)((Expression<Func<GenericTypeInstance, GenericAttributeValue>>)(gt => gt.AttributeValues.FirstOrDefault(av => av.GenericAttribute.Code == "HQ")))).Body)).Method;
 
                 // Same template approach to capture the closed Where(source, predicate) method
                 // used for collection attributes.

@@ -25,8 +25,8 @@ namespace Melreza.Common.Generic.Runtime
         static GenericVisitor()
         {
             // FirstOrDefault(source, predicate), closed over GenericAttributeValue; used for every
-            // attribute lookup.
-            singleMethodInfo = typeof(Enumerable).GetMethods().First(m => m.Name == "FirstOrDefault" && m.GetParameters().Length == 2);
+            // attribute lookup. The predicate is the generic Func, not FirstOrDefault(source, defaultValue).
+            singleMethodInfo = typeof(Enumerable).GetMethods().First(m => m.Name == "FirstOrDefault" && m.GetParameters().Length == 2 && m.GetParameters()[1].ParameterType.IsGenericType);
             singleMethodInfo = singleMethodInfo.MakeGenericMethod(new[] { typeof(GenericAttributeValue) });
             // Maps a declared property type to the GenericAttributeValue column that stores it. A
             // property type missing here fails with KeyNotFoundException in VisitMember.

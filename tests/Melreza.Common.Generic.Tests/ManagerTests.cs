@@ -1,0 +1,174 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Melreza.Common.Data.Models;
+using Melreza.Common.Generic.Runtime;
+using Melreza.Common.Managers;
+using Xunit;
+
+namespace Melreza.Common.Generic.Tests
+{
+    [Collection("Database")]
+    public class ManagerTests
+    {
+        [GenericEnum("ManagerTests.Status")]
+        public enum Status { Draft = 1, Published = 2 }
+
+        [GenericType("ManagerTests.Author")]
+        public class Author : GenericObject
+        {
+            [GenericAttribute("ManagerTests.AuthorName", AttributeTypeCode = "string", IsRequired = true)]
+            public string Name { get; set; }
+        }
+
+        [GenericType("ManagerTests.Book")]
+        public class Book : GenericObject
+        {
+            [GenericAttribute("ManagerTests.BookStatus", AttributeTypeCode = "ManagerTests.Status")]
+            public Status Status { get; set; }
+
+            [GenericAttribute("ManagerTests.BookAuthor", AttributeTypeCode = "ManagerTests.Author")]
+            public Author Author { get; set; }
+        }
+
+        [GenericType("ManagerTests.Article")]
+        public class Article : GenericObject
+        {
+            [GenericAttribute("ManagerTests.Title", AttributeTypeCode = "string", IsRequired = true)]
+            public string Title { get; set; }
+            [GenericAttribute("ManagerTests.Views", AttributeTypeCode = "int")]
+            public int Views { get; set; }
+            [GenericAttribute("ManagerTests.Price", AttributeTypeCode = "decimal")]
+            public decimal Price { get; set; }
+            [GenericAttribute("ManagerTests.Online", AttributeTypeCode = "boolean")]
+            public bool Online { get; set; }
+            [GenericAttribute("ManagerTests.Date", AttributeTypeCode = "datetime")]
+            public DateTime Date { get; set; }
+            [GenericAttribute("ManagerTests.Reference", AttributeTypeCode = "guid")]
+            public Guid Reference { get; set; }
+            [GenericAttribute("ManagerTests.ProductId", AttributeTypeCode = "guid", IsExternalId = true)]
+            public Guid ProductId { get; set; }
+            [GenericAttribute("ManagerTests.Scores", AttributeTypeCode = "int", IsCollection = true)]
+            public IEnumerable<int> Scores { get; set; }
+        }
+
+        [GenericType("ManagerTests.Note")]
+        public class Note : GenericObject
+        {
+            [GenericAttribute("ManagerTests.NoteText", AttributeTypeCode = "string")]
+            public string Text { get; set; }
+        }
+
+        public class NotGeneric
+        {
+        }
+
+        private readonly DatabaseFixture _fixture;
+
+        public ManagerTests(DatabaseFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void ThereIsOneManagerPerStore()
+        {
+            var existing = GenericTypeManager.GetInstance(_fixture.StoreId);
+            Assert.Contains(existing, GenericTypeManager.GetInstances());
+
+            var storeId = Guid.NewGuid();
+            var created = GenericTypeManager.GetInstance(storeId);
+            Assert.NotSame(existing, created);
+            Assert.Same(created, GenericTypeManager.GetInstance(storeId));
+            Assert.Contains(created, GenericTypeManager.GetInstances());
+        }
+
+        [Fact]
+        public void AddStoresEnumAndReferenceValuesAndRefusesAMissingRequiredValue()
+        {
+            var manager = GenericTypeManager.GetInstance(Guid.NewGuid());
+            manager.RegisterEnum<Status>();
+            manager.RegisterType<Author>();
+            manager.RegisterType<Book>();
+            // Registering again from another store writes nothing more.
+            GenericTypeManager.GetInstance(Guid.NewGuid()).RegisterType<Author>();
+
+            var author = new Author { Name = "Hugo" };
+            author.Id = manager.Add(author);
+            var bookId = manager.Add(new Book { Status = Status.Published, Author = author });
+
+            using (var entities = new GenericEntities())
+            {
+                Assert.Equal(1, entities.GenericTypes.Count(t => t.Code == "ManagerTests.Author"));
+                var statusId = entities.GenericTypes.Single(t => t.Code == "ManagerTests.Status").GenericTypeId;
+                Assert.Equal(2, entities.GenericEnumValues.Count(v => v.GenericTypeId == statusId));
+                var values = entities.GenericAttributeValues.Where(v => v.GenericTypeInstanceId == bookId).ToList();
+                Assert.Equal(2, values.Count);
+                Assert.Contains(values, v => v.GenericTypeInstanceIdValue == author.Id);
+                var enumValueId = values.Single(v => v.GenericEnumValueIdValue != null).GenericEnumValueIdValue;
+                Assert.Equal(2L, entities.GenericEnumValues.Single(v => v.GenericEnumValueId == enumValueId).Value);
+            }
+
+            var refused = Assert.Throws<Exception>(() => manager.Add(new Author()));
+            Assert.Equal("Requiered property Name is null.", refused.Message);
+            Assert.Single(manager.GetInstances<Author>().ToList());
+        }
+
+        [Fact]
+        public void QueriesReadTheObjectsBack()
+        {
+            var manager = GenericTypeManager.GetInstance(Guid.NewGuid());
+            manager.RegisterType<Article>();
+            var date = new DateTime(2024, 5, 6, 7, 8, 9);
+            var productId = Guid.NewGuid();
+            foreach (var i in new[] { 3, 1, 2 })
+            {
+                manager.Add(new Article
+                {
+                    Title = "Article " + i, Views = i * 10, Price = i + 0.25m, Online = i != 2, Date = date.AddDays(i),
+                    Reference = new Guid(i, 0, 0, new byte[8]), ProductId = productId, Scores = new[] { i, i * 2 }
+                });
+            }
+
+            var articles = manager.GetInstances<Article>();
+            var second = articles.Single(a => a.Title == "Article 2");
+            Assert.Equal(20, second.Views);
+            Assert.Equal(2.25m, second.Price);
+            Assert.False(second.Online);
+            Assert.Equal(date.AddDays(2), second.Date);
+            Assert.Equal(new Guid(2, 0, 0, new byte[8]), second.Reference);
+            Assert.Equal(productId, second.ProductId);
+            Assert.Equal(new[] { 2, 4 }, second.Scores.OrderBy(s => s));
+            Assert.NotEqual(Guid.Empty, second.Id);
+
+            Assert.Equal(2, articles.Where(a => a.Views > 10).Count());
+            Assert.Equal("Article 1", articles.Where(a => a.Online).OrderBy(a => a.Views).First().Title);
+            Assert.Equal(new[] { 30, 20, 10 }, articles.OrderByDescending(a => a.Date).ToList().Select(a => a.Views));
+            Assert.Equal(3, ((IEnumerable)manager.GetInstances(typeof(Article))).Cast<Article>().Count());
+            Assert.Throws<NotSupportedException>(() => articles.Cast<GenericObject>().ToList());
+
+            Assert.Throws<ArgumentException>(() => manager.GetInstances(typeof(NotGeneric)));
+            manager.UnregisterType<Article>();
+            Assert.Throws<KeyNotFoundException>(() => articles.ToList());
+        }
+
+        [Fact]
+        public void UpdateAndDeleteChangeTheStoredObject()
+        {
+            var manager = GenericTypeManager.GetInstance(Guid.NewGuid());
+            manager.RegisterType<Note>();
+            var note = new Note { Text = "first" };
+            note.Id = manager.Add(note);
+            var other = new Note { Text = "other" };
+            other.Id = manager.Add(other);
+
+            manager.Update(note, "Text", "second");
+            var id = note.Id;
+            Assert.Equal("second", manager.GetInstances<Note>().Single(n => n.Id == id).Text);
+
+            manager.Delete(note);
+            Assert.Equal(new[] { "other" }, manager.GetInstances<Note>().ToList().Select(n => n.Text));
+        }
+    }
+}
