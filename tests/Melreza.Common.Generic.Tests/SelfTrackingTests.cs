@@ -109,6 +109,10 @@ namespace Melreza.Common.Generic.Tests
         {
             var culture = SeedAndLoadCulture();
             culture.StartTracking();
+            foreach (var localized in culture.GenericTypeLocalizeds)
+            {
+                localized.StartTracking();
+            }
             var typeId = culture.GenericTypeLocalizeds.First().GenericTypeId;
             culture.ShortName = "edited";
             culture.GenericTypeLocalizeds.Add(new GenericTypeLocalized { GenericTypeId = typeId, Name = "added" });
@@ -125,6 +129,7 @@ namespace Melreza.Common.Generic.Tests
             Assert.Equal(ObjectState.Added, copy.GenericTypeLocalizeds.Single(l => l.Name == "added").ChangeTracker.State);
             var removed = (GenericTypeLocalized)copy.ChangeTracker.ObjectsRemovedFromCollectionProperties["GenericTypeLocalizeds"].Single();
             Assert.Equal(ObjectState.Deleted, removed.ChangeTracker.State);
+            Assert.Same(copy, removed.ChangeTracker.OriginalValues["Culture"]);
 
             using (var entities = new GenericEntities())
             {

@@ -68,14 +68,6 @@ namespace Melreza.Common.Data.Entities
             }
         }
     
-        protected virtual void OnNavigationPropertyChanged(String propertyName)
-        {
-            if (_propertyChanged != null)
-            {
-                _propertyChanged(this, new PropertyChangedEventArgs(propertyName));
-            }
-        }
-    
         event PropertyChangedEventHandler INotifyPropertyChanged.PropertyChanged
         {
             add { _propertyChanged += value; }
