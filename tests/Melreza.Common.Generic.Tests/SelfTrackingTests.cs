@@ -113,10 +113,10 @@ namespace Melreza.Common.Generic.Tests
             {
                 localized.StartTracking();
             }
-            var typeId = culture.GenericTypeLocalizeds.First().GenericTypeId;
+            var first = culture.GenericTypeLocalizeds.Single(l => l.Name == "first");
             culture.ShortName = "edited";
-            culture.GenericTypeLocalizeds.Add(new GenericTypeLocalized { GenericTypeId = typeId, Name = "added" });
-            culture.GenericTypeLocalizeds.Remove(culture.GenericTypeLocalizeds.Single(l => l.Name == "first"));
+            culture.GenericTypeLocalizeds.Add(new GenericTypeLocalized { GenericTypeId = first.GenericTypeId, Name = "added" });
+            culture.GenericTypeLocalizeds.Remove(first);
 
             var serializer = new DataContractSerializer(typeof(Culture));
             var stream = new MemoryStream();
