@@ -9,16 +9,27 @@ namespace SqlServerStandIn
 {
     public static class StandInDatabase
     {
-        // EF writes "[flag] = 1" for boolean columns, which PostgreSQL has no operator for.
+        // EF writes "[flag] = 1", "[flag] <> 1" and "0 = [flag]" for boolean columns, which PostgreSQL
+        // has no operators for.
         private const string Preparation = @"
 DROP SCHEMA IF EXISTS dbo CASCADE;
 CREATE SCHEMA dbo;
 CREATE OR REPLACE FUNCTION public.standin_boolean_eq_integer(boolean, integer) RETURNS boolean
     LANGUAGE sql IMMUTABLE AS 'SELECT $1 = ($2 <> 0)';
-DO $$ BEGIN
-    IF NOT EXISTS (SELECT 1 FROM pg_operator WHERE oprname = '=' AND oprleft = 'boolean'::regtype AND oprright = 'integer'::regtype) THEN
-        CREATE OPERATOR public.= (LEFTARG = boolean, RIGHTARG = integer, FUNCTION = public.standin_boolean_eq_integer);
-    END IF;
+CREATE OR REPLACE FUNCTION public.standin_boolean_ne_integer(boolean, integer) RETURNS boolean
+    LANGUAGE sql IMMUTABLE AS 'SELECT $1 <> ($2 <> 0)';
+CREATE OR REPLACE FUNCTION public.standin_integer_eq_boolean(integer, boolean) RETURNS boolean
+    LANGUAGE sql IMMUTABLE AS 'SELECT ($1 <> 0) = $2';
+CREATE OR REPLACE FUNCTION public.standin_integer_ne_boolean(integer, boolean) RETURNS boolean
+    LANGUAGE sql IMMUTABLE AS 'SELECT ($1 <> 0) <> $2';
+DO $$ DECLARE o text[]; BEGIN
+    FOREACH o SLICE 1 IN ARRAY ARRAY[['=', 'boolean', 'eq', 'integer'], ['<>', 'boolean', 'ne', 'integer'],
+                                     ['=', 'integer', 'eq', 'boolean'], ['<>', 'integer', 'ne', 'boolean']] LOOP
+        IF NOT EXISTS (SELECT 1 FROM pg_operator WHERE oprname = o[1] AND oprleft = o[2]::regtype AND oprright = o[4]::regtype) THEN
+            EXECUTE format('CREATE OPERATOR public.%s (LEFTARG = %s, RIGHTARG = %s, FUNCTION = public.standin_%s_%s_%s)',
+                o[1], o[2], o[4], o[2], o[3], o[4]);
+        END IF;
+    END LOOP;
 END $$;";
 
         /// <summary>

@@ -23,6 +23,7 @@ namespace SqlServerStandIn
             new[] { @"\bbit\b", "boolean" },
             new[] { @"\buniqueidentifier\b", "uuid" },
             new[] { @"\bdatetime2?\b", "timestamp" },
+            new[] { @"\bconvert\s*\(\s*(\w+)\s*,\s*(\u0001\d+\u0001)\s*(,\s*\d+\s*)?\)", "CAST($2 AS $1)" },
             new[] { @"\bINSERT\s+(?=\u0001)", "INSERT INTO " },
             new[] { @"\bDELETE\s+(?=\u0001)", "DELETE FROM " },
         };

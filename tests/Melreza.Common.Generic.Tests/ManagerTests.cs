@@ -145,6 +145,9 @@ namespace Melreza.Common.Generic.Tests
             Assert.Equal(2, articles.Where(a => a.Views > 10).Count());
             Assert.Equal("Article 1", articles.Where(a => a.Online).OrderBy(a => a.Views).First().Title);
             Assert.Equal(new[] { 30, 20, 10 }, articles.OrderByDescending(a => a.Date).ToList().Select(a => a.Views));
+            Assert.Equal("Article 2", articles.Single(a => !a.Online).Title);
+            Assert.Equal(new[] { "Article 2" }, articles.Where(a => a.Online == false).ToList().Select(a => a.Title));
+            Assert.Equal(new[] { "Article 1" }, articles.Where(a => a.Date < new DateTime(2024, 5, 8)).ToList().Select(a => a.Title));
             Assert.Equal(3, ((IEnumerable)manager.GetInstances(typeof(Article))).Cast<Article>().Count());
             Assert.Throws<NotSupportedException>(() => articles.Cast<GenericObject>().ToList());
 
