@@ -83,13 +83,31 @@ namespace Melreza.Common.Generic.Tests
                 });
                 entities.SaveChanges();
             }
+            GenericAttribute attribute;
             using (var entities = new GenericEntities())
             {
-                var attribute = entities.GenericAttributes.Single(a => a.GenericAttributeId == attributeId);
+                attribute = entities.GenericAttributes.Single(a => a.GenericAttributeId == attributeId);
                 Assert.Equal(ObjectState.Unchanged, attribute.ChangeTracker.State);
                 Assert.False(attribute.ChangeTracker.ChangeTrackingEnabled);
                 Assert.Null(attribute.AttributeType);
                 Assert.Equal(new Guid("00000000-0000-0000-0000-000000000001"), attribute.ChangeTracker.ExtendedProperties["AttributeType.GenericTypeId"]);
+            }
+
+            // The attribute moves to a new type and its saved key is pointed at that new type.
+            attribute.StartTracking();
+            var added = new GenericType { GenericTypeId = Guid.NewGuid(), Code = "SelfTrackingTests.Added" };
+            attribute.GenericType = added;
+            attribute.ChangeTracker.OriginalValues["AttributeType.GenericTypeId"] = attribute.ChangeTracker.ExtendedProperties["AttributeType.GenericTypeId"];
+            attribute.ChangeTracker.ExtendedProperties["AttributeType.GenericTypeId"] = added.GenericTypeId;
+            using (var entities = new GenericEntities())
+            {
+                entities.GenericAttributes.ApplyChanges(attribute);
+                Assert.Same(added, attribute.AttributeType);
+                entities.SaveChanges();
+            }
+            using (var entities = new GenericEntities())
+            {
+                Assert.Equal(added.GenericTypeId, entities.GenericAttributes.Include("AttributeType").Single(a => a.GenericAttributeId == attributeId).AttributeType.GenericTypeId);
             }
         }
 

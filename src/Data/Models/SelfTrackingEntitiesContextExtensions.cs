@@ -625,11 +625,11 @@ namespace Melreza.Common.Data.Models
                 }
 
                 EntityKey temporaryKey;
-                // An added entity already holds its temporary key; other entities get a key
-                // rebuilt from their values so it matches the form used in stored reference keys.
+                // Every entity, an added one too, gets a key rebuilt from its values so it matches
+                // the form used in stored reference keys, and is mapped to the key it was attached with.
                 if (changeTracker.State == ObjectState.Added)
                 {
-                    temporaryKey = entityKey;
+                    temporaryKey = _context.CreateEntityKey(entityKey.EntityContainerName + "." + entityKey.EntitySetName, entry.Entity);
                 }
                 else
                 {
