@@ -32,6 +32,13 @@ namespace Melreza.Common.Generic.Tests
             public Author Author { get; set; }
         }
 
+        [GenericType("ManagerTests.Review")]
+        public class Review : GenericObject
+        {
+            [GenericAttribute("ManagerTests.ReviewAuthor", AttributeTypeCode = "ManagerTests.Author")]
+            public Author Author { get; set; }
+        }
+
         [GenericType("ManagerTests.Article")]
         public class Article : GenericObject
         {
@@ -97,6 +104,9 @@ namespace Melreza.Common.Generic.Tests
             var author = new Author { Name = "Hugo" };
             author.Id = manager.Add(author);
             var bookId = manager.Add(new Book { Status = Status.Published, Author = author });
+            manager.RegisterType<Review>();
+            manager.Add(new Review { Author = author });
+            Assert.Equal(author.Id, manager.GetInstances<Review>().Single().Author.Id);
 
             using (var entities = new GenericEntities())
             {
@@ -146,6 +156,7 @@ namespace Melreza.Common.Generic.Tests
             Assert.Equal("Article 1", articles.Where(a => a.Online).OrderBy(a => a.Views).First().Title);
             Assert.Equal(new[] { 30, 20, 10 }, articles.OrderByDescending(a => a.Date).ToList().Select(a => a.Views));
             Assert.Equal("Article 2", articles.Single(a => !a.Online).Title);
+            Assert.Null(articles.FirstOrDefault(a => a.Title == "Article 4"));
             Assert.Equal(new[] { "Article 2" }, articles.Where(a => a.Online == false).ToList().Select(a => a.Title));
             Assert.Equal(new[] { "Article 1" }, articles.Where(a => a.Date < new DateTime(2024, 5, 8)).ToList().Select(a => a.Title));
             Assert.Equal(3, ((IEnumerable)manager.GetInstances(typeof(Article))).Cast<Article>().Count());

@@ -93,7 +93,13 @@ namespace Melreza.Common.Generic.Runtime
                     // The single row is reduced to its id and queried again, so the same
                     // projection below can run over a one-element sequence and returnUnique picks
                     // it out with First().
-                    Guid genericTypeInstanceId = ((GenericTypeInstance)(ge.GenericTypeInstances.Where(gti => gti.GenericType.Code == code).Provider.Execute(mce))).GenericTypeInstanceId;
+                    GenericTypeInstance uniqueInstance = (GenericTypeInstance)(ge.GenericTypeInstances.Where(gti => gti.GenericType.Code == code).Provider.Execute(mce));
+                    // FirstOrDefault or SingleOrDefault found no instance: the default is the answer.
+                    if (uniqueInstance == null)
+                    {
+                        return null;
+                    }
+                    Guid genericTypeInstanceId = uniqueInstance.GenericTypeInstanceId;
                     var instancesOfType = ge.GenericTypeInstances.Where(gti => gti.GenericType.Code == code);
 
                     target = instancesOfType.Where(gti => gti.GenericTypeInstanceId == genericTypeInstanceId);
@@ -216,7 +222,9 @@ namespace Melreza.Common.Generic.Runtime
                             )
                         );
 
-                        var exp2 = Expression.Property(exp1, dictColumns[ad.PropertyType].Name);
+                        // A reference to another generic object is read from the GenericObject column.
+                        bool isReference = typeof(GenericObject).IsAssignableFrom(ad.PropertyType);
+                        var exp2 = Expression.Property(exp1, dictColumns[isReference ? typeof(GenericObject) : ad.PropertyType].Name);
                         // Nullable columns such as IntValue are unwrapped with .Value so they can
                         // bind to non-nullable properties.
                         if (exp2.Type.IsGenericType && exp2.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
@@ -226,6 +234,11 @@ namespace Melreza.Common.Generic.Runtime
                         else
                         {
                             msb = exp2;
+                        }
+                        // The stored instance id becomes an object of the property's type with that Id.
+                        if (isReference)
+                        {
+                            msb = Expression.MemberInit(Expression.New(ad.PropertyType), Expression.Bind(ad.PropertyType.GetProperty("Id"), msb));
                         }
                     }
                     MemberAssignment ma = Expression.Bind(mi, msb);
