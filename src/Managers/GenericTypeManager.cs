@@ -24,16 +24,19 @@ namespace Melreza.Common.Managers
 		private static Dictionary<Guid, GenericTypeManager> _managers = new Dictionary<Guid, GenericTypeManager>();
 
 		/// <summary>
-		/// The dictionary is shared and has no lock, so concurrent first calls for a new store can
-		/// race on Add.
+		/// The dictionary is shared, so the lookup and the Add of a new store's manager run under
+		/// its lock: concurrent first calls for one store get the same manager.
 		/// </summary>
 		public static GenericTypeManager GetInstance(Guid storeId)
 		{
 			GenericTypeManager manager = null;
-			if (!Managers.TryGetValue(storeId, out manager))
+			lock (_managers)
 			{
-				manager = new GenericTypeManager(storeId);
-				Managers.Add(storeId, manager);
+				if (!Managers.TryGetValue(storeId, out manager))
+				{
+					manager = new GenericTypeManager(storeId);
+					Managers.Add(storeId, manager);
+				}
 			}
 			return manager;
 		}

@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Melreza.Common.Data.Models;
 using Melreza.Common.Generic.Runtime;
 using Melreza.Common.Managers;
@@ -89,6 +91,16 @@ namespace Melreza.Common.Generic.Tests
             Assert.NotSame(existing, created);
             Assert.Same(created, GenericTypeManager.GetInstance(storeId));
             Assert.Contains(created, GenericTypeManager.GetInstances());
+
+            // Concurrent first calls for one new store get the same manager.
+            var concurrentId = Guid.NewGuid();
+            var start = new Barrier(4);
+            var managers = Task.WhenAll(Enumerable.Range(0, 4).Select(i => Task.Factory.StartNew(() =>
+            {
+                start.SignalAndWait();
+                return GenericTypeManager.GetInstance(concurrentId);
+            }, TaskCreationOptions.LongRunning))).Result;
+            Assert.All(managers, m => Assert.Same(managers[0], m));
         }
 
         [Fact]
