@@ -106,11 +106,10 @@ namespace Melreza.Common.Managers
 				// Add throws if the enum is already registered on this manager, so each enum may
 				// be registered once per store.
 				EnumDescriptors.Add(t, enumDescriptor);
-				// The existence check matches on Code across all stores, not only this one. An
-				// enum written by another store is therefore not written again here, and its code
-				// is not added to _GenericTypeCodes.
+				// The existence check matches on Code among the base types and this store's types,
+				// the ones the constructor caches: another store's enum is written again for this one.
 				var exists = (from gt in entities.GenericTypes
-											where gt.Code == enumDescriptor.Code
+											where gt.Code == enumDescriptor.Code && (gt.IsBaseType || gt.StoreId == _storeId)
 											select gt).Count();
 				if (exists == 0)
 				{
@@ -144,7 +143,7 @@ namespace Melreza.Common.Managers
 				// Registering the same type twice throws on Add.
 				TypeDescriptors.Add(t, typeDescriptor);
 				var exists = (from gt in entities.GenericTypes
-											where gt.Code == typeDescriptor.Code
+											where gt.Code == typeDescriptor.Code && (gt.IsBaseType || gt.StoreId == _storeId)
 											select gt).Count();
 				if (exists == 0)
 				{
@@ -184,7 +183,7 @@ namespace Melreza.Common.Managers
 					Order = attributeDescriptor.Order,
 					MinItemsInCollection = attributeDescriptor.MinItemsInCollection,
 					MaxItemsInCollection = attributeDescriptor.MaxItemsInCollection,
-					AttributeType = entities.GenericTypes.Single(t => t.Code == attributeDescriptor.AttributeTypeCode),
+					AttributeType = entities.GenericTypes.Single(t => t.Code == attributeDescriptor.AttributeTypeCode && (t.IsBaseType || t.StoreId == _storeId)),
 					GenericAttributeId = Guid.NewGuid(),
 					GenericTypeId = gt.GenericTypeId
 				};

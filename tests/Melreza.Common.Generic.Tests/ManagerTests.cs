@@ -106,12 +106,19 @@ namespace Melreza.Common.Generic.Tests
         [Fact]
         public void AddStoresEnumAndReferenceValuesAndRefusesAMissingRequiredValue()
         {
-            var manager = GenericTypeManager.GetInstance(Guid.NewGuid());
+            var storeId = Guid.NewGuid();
+            var manager = GenericTypeManager.GetInstance(storeId);
             manager.RegisterEnum<Status>();
             manager.RegisterType<Author>();
             manager.RegisterType<Book>();
-            // Registering again from another store writes nothing more.
-            GenericTypeManager.GetInstance(Guid.NewGuid()).RegisterType<Author>();
+            // Another store registers the same types for itself and adds objects of them.
+            var other = GenericTypeManager.GetInstance(Guid.NewGuid());
+            other.RegisterEnum<Status>();
+            other.RegisterType<Author>();
+            other.RegisterType<Book>();
+            var otherAuthor = new Author { Name = "Zola" };
+            otherAuthor.Id = other.Add(otherAuthor);
+            other.Add(new Book { Status = Status.Draft, Author = otherAuthor });
 
             var author = new Author { Name = "Hugo" };
             author.Id = manager.Add(author);
@@ -122,8 +129,8 @@ namespace Melreza.Common.Generic.Tests
 
             using (var entities = new GenericEntities())
             {
-                Assert.Equal(1, entities.GenericTypes.Count(t => t.Code == "ManagerTests.Author"));
-                var statusId = entities.GenericTypes.Single(t => t.Code == "ManagerTests.Status").GenericTypeId;
+                Assert.Equal(2, entities.GenericTypes.Count(t => t.Code == "ManagerTests.Author"));
+                var statusId = entities.GenericTypes.Single(t => t.Code == "ManagerTests.Status" && t.StoreId == storeId).GenericTypeId;
                 Assert.Equal(2, entities.GenericEnumValues.Count(v => v.GenericTypeId == statusId));
                 var values = entities.GenericAttributeValues.Where(v => v.GenericTypeInstanceId == bookId).ToList();
                 Assert.Equal(2, values.Count);
