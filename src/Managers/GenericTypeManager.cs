@@ -241,8 +241,9 @@ namespace Melreza.Common.Managers
 					entities.GenericAttributeValues.DeleteObject(av);
 				}
 			}
+			// A null collection has no items.
 			if (attributeDescriptor.IsCollection)
-				values = (IEnumerable)value;
+				values = (IEnumerable)value ?? new List<object>();
 			else
 			{
 				// A scalar is wrapped in a one-item list so scalars and collections share one
@@ -309,10 +310,9 @@ namespace Melreza.Common.Managers
 							}
 							// _GenericTypeCodes stores codes with their original casing.
 							var genericType = _GenericTypeCodes[attributeDescriptor.AttributeTypeCode];
-							// Enum values are unboxed as int and widened to long to match the
-							// stored GenericEnumValue.Value. An enum whose underlying type is not
-							// int makes this cast throw.
-							var evalue = (long)((int)item);
+							// Enum values are widened to long, whatever their underlying type, to
+							// match the stored GenericEnumValue.Value.
+							var evalue = Convert.ToInt64(item);
 							// Single() throws when the value is not a member of the registered
 							// enum, for example a flags combination such as 3 when only 1 and 2
 							// were written.
@@ -338,15 +338,13 @@ namespace Melreza.Common.Managers
 				// Every value row is written with the invariant-culture LCID, whatever the current
 				// thread culture is.
 				gav.CultureId = System.Globalization.CultureInfo.InvariantCulture.LCID;
-				//Check length validity
-				if(attributeDescriptor.MinItemsInCollection.HasValue && attributeDescriptor.MinItemsInCollection>itemIdx)
-				{
-					if (attributeDescriptor.MaxItemsInCollection.HasValue && attributeDescriptor.MaxItemsInCollection<itemIdx)
-					{
-						throw new Exception(String.Format("Invalid number of items in collection {0}",attributeDescriptor.PropertyInfo.Name));
-					}
-				}
 				entities.GenericAttributeValues.AddObject(gav);
+			}
+			//Check length validity, once itemIdx counts all the items; an unset maximum is 0, no limit
+			if ((attributeDescriptor.MinItemsInCollection.HasValue && attributeDescriptor.MinItemsInCollection>itemIdx)
+				|| (attributeDescriptor.MaxItemsInCollection > 0 && attributeDescriptor.MaxItemsInCollection<itemIdx))
+			{
+				throw new Exception(String.Format("Invalid number of items in collection {0}",attributeDescriptor.PropertyInfo.Name));
 			}
 		}
 

@@ -58,7 +58,7 @@ namespace Melreza.Common.Generic.Tests
             public Guid Reference { get; set; }
             [GenericAttribute("ManagerTests.ProductId", AttributeTypeCode = "guid", IsExternalId = true)]
             public Guid ProductId { get; set; }
-            [GenericAttribute("ManagerTests.Scores", AttributeTypeCode = "int", IsCollection = true)]
+            [GenericAttribute("ManagerTests.Scores", AttributeTypeCode = "int", IsCollection = true, MaxItemsInCollection = 2)]
             public IEnumerable<int> Scores { get; set; }
         }
 
@@ -156,9 +156,11 @@ namespace Melreza.Common.Generic.Tests
                 manager.Add(new Article
                 {
                     Title = "Article " + i, Views = i * 10, Price = i + 0.25m, Online = i != 2, Date = date.AddDays(i),
-                    Reference = new Guid(i, 0, 0, new byte[8]), ProductId = productId, Scores = new[] { i, i * 2 }
+                    Reference = new Guid(i, 0, 0, new byte[8]), ProductId = productId, Scores = i == 3 ? null : new[] { i, i * 2 }
                 });
             }
+            var tooMany = Assert.Throws<Exception>(() => manager.Add(new Article { Title = "Article 4", Scores = new[] { 1, 2, 3 } }));
+            Assert.Equal("Invalid number of items in collection Scores", tooMany.Message);
 
             var articles = manager.GetInstances<Article>();
             var second = articles.Single(a => a.Title == "Article 2");
@@ -169,6 +171,7 @@ namespace Melreza.Common.Generic.Tests
             Assert.Equal(new Guid(2, 0, 0, new byte[8]), second.Reference);
             Assert.Equal(productId, second.ProductId);
             Assert.Equal(new[] { 2, 4 }, second.Scores.OrderBy(s => s));
+            Assert.Empty(articles.Single(a => a.Title == "Article 3").Scores);
             Assert.NotEqual(Guid.Empty, second.Id);
 
             Assert.Equal(2, articles.Where(a => a.Views > 10).Count());

@@ -17,7 +17,7 @@ namespace Melreza.Common.Generic.Runtime
             // Code has a private setter, so it is fixed once the attribute is applied, and a null
             // code is passed on as is. The int members default to 0 when not named in the usage.
             // AttributeDescriptor copies them into nullable values, so 0 is read back as a real
-            // order or limit, not as unset.
+            // order or minimum, not as unset; a maximum of 0 sets no limit.
             Code = code;
         }
 
