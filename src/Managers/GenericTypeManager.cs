@@ -325,9 +325,9 @@ namespace Melreza.Common.Managers
 						{
 							var genericType = _GenericTypeCodes[attributeDescriptor.AttributeTypeCode];
 							// The referenced object must already have an Id. It is not added here,
-							// only linked by that Id.
-							gav.GenericTypeInstanceIdValue = ((GenericObject)item).Id;
-							if (((GenericObject)item).Id == Guid.Empty)
+							// only linked by that Id; a null reference is stored without an Id.
+							gav.GenericTypeInstanceIdValue = item == null ? (Guid?)null : ((GenericObject)item).Id;
+							if (item != null && ((GenericObject)item).Id == Guid.Empty)
 							{
 								throw new Exception("Invalid GenericObject Id : can't be null or empty");
 							}

@@ -125,7 +125,10 @@ namespace Melreza.Common.Generic.Tests
             var bookId = manager.Add(new Book { Status = Status.Published, Author = author });
             manager.RegisterType<Review>();
             manager.Add(new Review { Author = author });
-            Assert.Equal(author.Id, manager.GetInstances<Review>().Single().Author.Id);
+            manager.Add(new Review());
+            var reviews = manager.GetInstances<Review>().ToList();
+            Assert.Equal(author.Id, reviews.Single(r => r.Author != null).Author.Id);
+            Assert.Single(reviews, r => r.Author == null);
 
             using (var entities = new GenericEntities())
             {

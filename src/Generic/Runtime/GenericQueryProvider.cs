@@ -235,10 +235,14 @@ namespace Melreza.Common.Generic.Runtime
                         {
                             msb = exp2;
                         }
-                        // The stored instance id becomes an object of the property's type with that Id.
+                        // The stored instance id becomes an object of the property's type with that Id,
+                        // and a row without an id a null reference.
                         if (isReference)
                         {
-                            msb = Expression.MemberInit(Expression.New(ad.PropertyType), Expression.Bind(ad.PropertyType.GetProperty("Id"), msb));
+                            msb = Expression.Condition(
+                                Expression.Equal(exp2, Expression.Constant(null, exp2.Type)),
+                                Expression.Constant(null, ad.PropertyType),
+                                Expression.MemberInit(Expression.New(ad.PropertyType), Expression.Bind(ad.PropertyType.GetProperty("Id"), msb)));
                         }
                     }
                     MemberAssignment ma = Expression.Bind(mi, msb);
