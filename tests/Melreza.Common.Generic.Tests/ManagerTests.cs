@@ -81,7 +81,7 @@ namespace Melreza.Common.Generic.Tests
         }
 
         [Fact]
-        public void ThereIsOneManagerPerStore()
+        public async Task ThereIsOneManagerPerStore()
         {
             var existing = GenericTypeManager.GetInstance(_fixture.StoreId);
             Assert.Contains(existing, GenericTypeManager.GetInstances());
@@ -95,11 +95,11 @@ namespace Melreza.Common.Generic.Tests
             // Concurrent first calls for one new store get the same manager.
             var concurrentId = Guid.NewGuid();
             var start = new Barrier(4);
-            var managers = Task.WhenAll(Enumerable.Range(0, 4).Select(i => Task.Factory.StartNew(() =>
+            var managers = await Task.WhenAll(Enumerable.Range(0, 4).Select(i => Task.Factory.StartNew(() =>
             {
                 start.SignalAndWait();
                 return GenericTypeManager.GetInstance(concurrentId);
-            }, TaskCreationOptions.LongRunning))).Result;
+            }, TaskCreationOptions.LongRunning)));
             Assert.All(managers, m => Assert.Same(managers[0], m));
         }
 
