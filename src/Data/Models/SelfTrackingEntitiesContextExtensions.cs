@@ -615,7 +615,7 @@ namespace Melreza.Common.Data.Models
                 this._temporaryKeyMap = new Dictionary<EntityKey, EntityKey>();
             }
 
-            public void Add(ObjectStateEntry entry, ObjectChangeTracker changeTracker)
+            public void Add(ObjectStateEntry entry)
             {
                 var entityKey = entry.EntityKey;
 
@@ -624,17 +624,9 @@ namespace Melreza.Common.Data.Models
                     this._allEntities.Add(entry.Entity as IObjectWithChangeTracker);
                 }
 
-                EntityKey temporaryKey;
                 // Every entity, an added one too, gets a key rebuilt from its values so it matches
                 // the form used in stored reference keys, and is mapped to the key it was attached with.
-                if (changeTracker.State == ObjectState.Added)
-                {
-                    temporaryKey = _context.CreateEntityKey(entityKey.EntityContainerName + "." + entityKey.EntitySetName, entry.Entity);
-                }
-                else
-                {
-                    temporaryKey = _context.CreateEntityKey(entityKey.EntityContainerName + "." + entityKey.EntitySetName, entry.Entity);
-                }
+                EntityKey temporaryKey = _context.CreateEntityKey(entityKey.EntityContainerName + "." + entityKey.EntitySetName, entry.Entity);
 
                 // Replacing temp keys with perm keys
                 if (!_temporaryKeyMap.ContainsKey(temporaryKey))
@@ -891,7 +883,7 @@ namespace Melreza.Common.Data.Models
                     // Tracking is switched off so changes made while applying states are not
                     // recorded as new user changes.
                     changeTracker.ChangeTrackingEnabled = false;
-                    _entityIndex.Add(entry, changeTracker);
+                    _entityIndex.Add(entry);
 
                     // For these navProps
                     var navPropNames = GetCSpaceEntityType(this._context.MetadataWorkspace, entity.GetType()).NavigationProperties.Select(n => n.Name);
