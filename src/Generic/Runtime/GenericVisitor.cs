@@ -14,7 +14,7 @@ namespace Melreza.Common.Generic.Runtime
     /// </summary>
     class GenericVisitor : ExpressionVisitor
     {
-        private static MethodInfo singleMethodInfo;
+        private static MethodInfo firstOrDefaultMethodInfo;
         private static Dictionary<Type, PropertyInfo> _types;
 
         private Guid _storeId;
@@ -26,8 +26,8 @@ namespace Melreza.Common.Generic.Runtime
         {
             // FirstOrDefault(source, predicate), closed over GenericAttributeValue; used for every
             // attribute lookup. The predicate is the generic Func, not FirstOrDefault(source, defaultValue).
-            singleMethodInfo = typeof(Enumerable).GetMethods().First(m => m.Name == "FirstOrDefault" && m.GetParameters().Length == 2 && m.GetParameters()[1].ParameterType.IsGenericType);
-            singleMethodInfo = singleMethodInfo.MakeGenericMethod(new[] { typeof(GenericAttributeValue) });
+            firstOrDefaultMethodInfo = typeof(Enumerable).GetMethods().First(m => m.Name == "FirstOrDefault" && m.GetParameters().Length == 2 && m.GetParameters()[1].ParameterType.IsGenericType);
+            firstOrDefaultMethodInfo = firstOrDefaultMethodInfo.MakeGenericMethod(new[] { typeof(GenericAttributeValue) });
             // Maps a declared property type to the GenericAttributeValue column that stores it. A
             // property type missing here fails with KeyNotFoundException in VisitMember.
             _types = new Dictionary<Type, PropertyInfo>();
@@ -55,10 +55,10 @@ namespace Melreza.Common.Generic.Runtime
         {
             // Parameters are visited first so VisitParameter records their replacements before the
             // body's member accesses look them up.
-            var paral = node.Parameters.Select(p => Visit(p)).Cast<ParameterExpression>().ToArray();
+            var parameters = node.Parameters.Select(p => Visit(p)).Cast<ParameterExpression>().ToArray();
             var body = Visit(node.Body);
 
-            return Expression.Lambda(body, paral);
+            return Expression.Lambda(body, parameters);
         }
 
         protected override Expression VisitParameter(ParameterExpression node)
@@ -146,15 +146,15 @@ namespace Melreza.Common.Generic.Runtime
                 }
                 else
                 {
-                    TypeDescriptor resultDescrptor = null;
+                    TypeDescriptor typeDescriptor = null;
 
 
                     // Check if GenericType is registred for the current DBStore
-                    if (!GenericTypeManager.GetInstance(_storeId).TypeDescriptors.TryGetValue(objectType, out resultDescrptor))
+                    if (!GenericTypeManager.GetInstance(_storeId).TypeDescriptors.TryGetValue(objectType, out typeDescriptor))
                         throw new NotSupportedException(string.Format("elementType : {0} is not registered", objectType));
 
                     // Exactly one attribute must describe the property; none or several throw.
-                    var descr = resultDescrptor.Attributes.Single(attribute => attribute.PropertyInfo == node.Member);
+                    var descr = typeDescriptor.Attributes.Single(attribute => attribute.PropertyInfo == node.Member);
 
                     var propertyType = descr.PropertyType;
                     var attributeCode = descr.Code;
@@ -180,13 +180,13 @@ namespace Melreza.Common.Generic.Runtime
                     // attribute value matches.
                     if (propertyType == typeof(string))
                     {
-                        var s = Expression.Call(singleMethodInfo, q, l);
+                        var s = Expression.Call(firstOrDefaultMethodInfo, q, l);
                         body = Expression.Property(s, property);
 
                     }
                     else
                     {
-                        var s = Expression.Call(singleMethodInfo, q, l);
+                        var s = Expression.Call(firstOrDefaultMethodInfo, q, l);
                         var p2 = Expression.Property(s, property);
                         body = Expression.Property(p2, "Value");
                     }
@@ -229,25 +229,22 @@ namespace Melreza.Common.Generic.Runtime
         public string GetTypeName(Type genericType)
         {
           // The type must carry exactly one GenericTypeAttribute; otherwise Single throws.
-          var q=(from attribute in genericType.GetCustomAttributes(typeof(GenericTypeAttribute), false).Cast<GenericTypeAttribute>()
+          return (from attribute in genericType.GetCustomAttributes(typeof(GenericTypeAttribute), false).Cast<GenericTypeAttribute>()
                  select attribute.Code).Single();
-          return q;
         }
 
         public string GetAttributeName(Type genericType, string property)
         {
             // Requires exactly one property with that name, carrying exactly one
             // GenericAttributeAttribute.
-            var q = (from attribute in genericType.GetProperties().Where(p => p.Name == property).Select(p => p.GetCustomAttributes(typeof(GenericAttributeAttribute), false)).Single().Cast<GenericAttributeAttribute>()
+            return (from attribute in genericType.GetProperties().Where(p => p.Name == property).Select(p => p.GetCustomAttributes(typeof(GenericAttributeAttribute), false)).Single().Cast<GenericAttributeAttribute>()
                      select attribute.Code).Single();
-            return q;
         }
 
         public Type GetPropertyType(Type genericType, string property)
         {
-            var q = (from attribute in genericType.GetProperties().Where(prop => prop.Name == property).Select(prop=>prop.PropertyType)
-                     select attribute).Single();
-            return q;
+            return (from propertyType in genericType.GetProperties().Where(prop => prop.Name == property).Select(prop=>prop.PropertyType)
+                     select propertyType).Single();
         }
     }
 }
