@@ -309,7 +309,7 @@ namespace Melreza.Common.Managers
 								throw new Exception(String.Format("Cannot resolve the {0} AttributeTypeCode.", attributeTypeCode));
 							}
 							// _GenericTypeCodes stores codes with their original casing.
-							var genericType = _GenericTypeCodes[attributeDescriptor.AttributeTypeCode];
+							var genericTypeId = _GenericTypeCodes[attributeDescriptor.AttributeTypeCode];
 							// Enum values are widened to long, whatever their underlying type, to
 							// match the stored GenericEnumValue.Value.
 							var evalue = Convert.ToInt64(item);
@@ -317,13 +317,13 @@ namespace Melreza.Common.Managers
 							// enum, for example a flags combination such as 3 when only 1 and 2
 							// were written.
 							gav.GenericEnumValueIdValue = (from gev in entities.GenericEnumValues
-																						where gev.GenericTypeId == genericType &&
+																						where gev.GenericTypeId == genericTypeId &&
 																						gev.Value == evalue
 																						select gev.GenericEnumValueId).Single();
 						}
 						else
 						{
-							var genericType = _GenericTypeCodes[attributeDescriptor.AttributeTypeCode];
+							var genericTypeId = _GenericTypeCodes[attributeDescriptor.AttributeTypeCode];
 							// The referenced object must already have an Id. It is not added here,
 							// only linked by that Id; a null reference is stored without an Id.
 							gav.GenericTypeInstanceIdValue = item == null ? (Guid?)null : ((GenericObject)item).Id;
