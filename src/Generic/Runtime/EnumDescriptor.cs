@@ -40,16 +40,14 @@ namespace Melreza.Common.Generic.Runtime
                 GenericEnumAttribute = (GenericEnumAttribute)obj[0];
                 // The code comes only from the attribute, so an attribute with no code gives a
                 // null Code and not the type name.
-                Code = ((GenericEnumAttribute)obj[0]).Code;
+                Code = GenericEnumAttribute.Code;
                 return;
             }
         }
 
         private void AnalyzeCode()
         {
-            string code = EnumType.Name;
-
-            Code = code;
+            Code = EnumType.Name;
         }
     }
 }

@@ -72,8 +72,7 @@ namespace Melreza.Common.Generic.Runtime
         public IEnumerator GetEnumerator()
         {
             // The provider must return an IQueryable here, otherwise the cast throws.
-            IQueryable f = (IQueryable)_provider.Execute(_expression);
-            return f.GetEnumerator();
+            return ((IQueryable)_provider.Execute(_expression)).GetEnumerator();
         }
        
 
@@ -139,8 +138,7 @@ namespace Melreza.Common.Generic.Runtime
             // are cast one by one to T as they are enumerated.
             if (typeof(T).BaseType == typeof (GenericObject))
             {
-                IEnumerable<GenericObject> l = (IEnumerable<GenericObject>) f;
-                return l.Select<GenericObject, T>(genericObject => (T) (object) genericObject).GetEnumerator();
+                return ((IEnumerable<GenericObject>) f).Select<GenericObject, T>(genericObject => (T) (object) genericObject).GetEnumerator();
 
             }
             return ((IEnumerable<T>) f).GetEnumerator();

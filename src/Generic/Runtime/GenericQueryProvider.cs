@@ -171,11 +171,11 @@ namespace Melreza.Common.Generic.Runtime
                 // The lambda is only a template for capturing the closed FirstOrDefault(source,
                 // predicate) method; its filter is never run, and each attribute gets its own
                 // predicate below.
-                MethodInfo firstOrDefaultMethod = ((MethodCallExpression)(((LambdaExpression)((Expression<Func<GenericTypeInstance, GenericAttributeValue>>)(gt => gt.AttributeValues.FirstOrDefault(av => av.GenericAttribute.Code == "HQ")))).Body)).Method;
+                MethodInfo firstOrDefaultMethod = ((MethodCallExpression)((Expression<Func<GenericTypeInstance, GenericAttributeValue>>)(gt => gt.AttributeValues.FirstOrDefault(av => av.GenericAttribute.Code == "HQ"))).Body).Method;
 
                 // Same template approach to capture the closed Where(source, predicate) method
                 // used for collection attributes.
-                MethodInfo whereMethod = ((MethodCallExpression)(((LambdaExpression)((Expression<Func<GenericTypeInstance, IEnumerable<GenericAttributeValue>>>)(gt => gt.AttributeValues.Where(av => av.GenericAttribute.Code == "HQ")))).Body)).Method;
+                MethodInfo whereMethod = ((MethodCallExpression)((Expression<Func<GenericTypeInstance, IEnumerable<GenericAttributeValue>>>)(gt => gt.AttributeValues.Where(av => av.GenericAttribute.Code == "HQ"))).Body).Method;
 
                 List<MemberBinding> bindings = new List<MemberBinding>();
 
@@ -255,16 +255,16 @@ namespace Melreza.Common.Generic.Runtime
                 bindings.Add(Expression.Bind(ctor.DeclaringType.GetMember("LastModificationDate").First(), Expression.Property(gtiParam, "LastModificationDate")));
 
                 MemberInitExpression mie = Expression.MemberInit(Expression.New(ctor), bindings.ToArray());
-                Expression<Func<GenericTypeInstance, GenericObject>> ss = Expression.Lambda<Func<GenericTypeInstance, GenericObject>>(mie, gtiParam);
+                Expression<Func<GenericTypeInstance, GenericObject>> projection = Expression.Lambda<Func<GenericTypeInstance, GenericObject>>(mie, gtiParam);
 
                 if (returnUnique)
                 {
                     // Throws if the sequence is empty.
-                    return collGti.Select(ss).First();
+                    return collGti.Select(projection).First();
                 }
                 else
                 {
-                    return collGti.Select(ss);
+                    return collGti.Select(projection);
                 }
             }
 
