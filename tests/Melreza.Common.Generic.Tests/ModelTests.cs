@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Melreza.Common.Data.Entities;
 using Melreza.Common.Data.Models;
@@ -19,7 +20,7 @@ namespace Melreza.Common.Generic.Tests
                 Assert.Equal(new[] { "boolean", "datetime", "decimal", "guid", "int", "string" }, codes);
 
                 var type = new GenericType { GenericTypeId = id, Code = "ModelTests.Type" };
-                type.Localizations.Add(new GenericTypeLocalized { CultureId = 127, Name = "Type", Description = "A type" });
+                type.Localizations.Add(new GenericTypeLocalized { CultureId = CultureInfo.InvariantCulture.LCID, Name = "Type", Description = "A type" });
                 entities.GenericTypes.AddObject(type);
                 entities.SaveChanges();
             }
