@@ -72,9 +72,7 @@ namespace Melreza.Common.Managers
 			_storeId = storeId;
 			using (var entities = new GenericEntities())
 			{
-				var genericTypes=(from gt in entities.GenericTypes
-														 where gt.IsBaseType || gt.StoreId == _storeId
-														select gt);
+				var genericTypes = StoreTypes(entities);
 				// ToDictionary throws on a duplicate Code, so codes must be unique across the base
 				// types and this store's types together.
 				_GenericTypeCodes = genericTypes.ToDictionary(gt=>gt.Code,gt=>gt.GenericTypeId);
@@ -83,6 +81,14 @@ namespace Melreza.Common.Managers
 				_GenericAttributeCodes = entities.GenericAttributes.Where(ga=>genericTypes.Contains(ga.GenericType))
 					.ToDictionary(ga=>ga.Code,ga=>ga.GenericAttributeId);
 			}
+		}
+
+		/// <summary>
+		/// The generic types this store sees: the base types and its own.
+		/// </summary>
+		private IQueryable<GenericType> StoreTypes(GenericEntities entities)
+		{
+			return entities.GenericTypes.Where(gt => gt.IsBaseType || gt.StoreId == _storeId);
 		}
 
 		/// <summary>
@@ -108,9 +114,7 @@ namespace Melreza.Common.Managers
 				EnumDescriptors.Add(t, enumDescriptor);
 				// The existence check matches on Code among the base types and this store's types,
 				// the ones the constructor caches: another store's enum is written again for this one.
-				var exists = (from gt in entities.GenericTypes
-											where gt.Code == enumDescriptor.Code && (gt.IsBaseType || gt.StoreId == _storeId)
-											select gt).Count();
+				var exists = StoreTypes(entities).Count(gt => gt.Code == enumDescriptor.Code);
 				if (exists == 0)
 				{
 					WriteEnum(enumDescriptor, entities);
@@ -142,9 +146,7 @@ namespace Melreza.Common.Managers
 				// The in-memory descriptor is cached even when the database row already exists.
 				// Registering the same type twice throws on Add.
 				TypeDescriptors.Add(t, typeDescriptor);
-				var exists = (from gt in entities.GenericTypes
-											where gt.Code == typeDescriptor.Code && (gt.IsBaseType || gt.StoreId == _storeId)
-											select gt).Count();
+				var exists = StoreTypes(entities).Count(gt => gt.Code == typeDescriptor.Code);
 				if (exists == 0)
 				{
 					WriteType(typeDescriptor, entities);
@@ -183,7 +185,7 @@ namespace Melreza.Common.Managers
 					Order = attributeDescriptor.Order,
 					MinItemsInCollection = attributeDescriptor.MinItemsInCollection,
 					MaxItemsInCollection = attributeDescriptor.MaxItemsInCollection,
-					AttributeType = entities.GenericTypes.Single(t => t.Code == attributeDescriptor.AttributeTypeCode && (t.IsBaseType || t.StoreId == _storeId)),
+					AttributeType = StoreTypes(entities).Single(t => t.Code == attributeDescriptor.AttributeTypeCode),
 					GenericAttributeId = Guid.NewGuid(),
 					GenericTypeId = gt.GenericTypeId
 				};
